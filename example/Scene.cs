@@ -126,7 +126,7 @@ public class Scene
 
     public void Wait(float seconds)
     {
-        for (int i = System.Math.Max(0, (int)System.Math.Round(seconds / frameTime)); i > 0; i--)
+        for (int i = (int)System.Math.Round(seconds / frameTime); i > 0; i--)
         {
             Engine.Frame(frameTime);
         }
