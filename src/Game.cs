@@ -457,9 +457,9 @@ public class Game : MonoBehaviour
                     // A literal backslash-n in the file becomes a line break.
                     stageText.text = nameAndText[1].Replace(@"\n", System.Environment.NewLine);
                     yield return new WaitUntil(() => Input.GetMouseButtonDown(0));
-                    // After the click there is a short pause of initialProbability seconds (0.1)
-                    // before the next line is shown.
-                    yield return new WaitForSeconds(initialProbability);
+                    // After the click there is a short pause of 0.1 seconds before the next line
+                    // is shown.
+                    yield return new WaitForSeconds(0.1f);
                 }
             }
 
