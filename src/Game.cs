@@ -586,15 +586,15 @@ public class Game : MonoBehaviour
     void ShowOnomatopoeia()
     {
         RectTransform imageRectTransform = imageComponent.GetComponent<RectTransform>();
-        RectTransform speechBubbleRectTransform = onomatopoeiaImageComponent.GetComponent<RectTransform>();
+        RectTransform onomatopoeiaRectTransform = onomatopoeiaImageComponent.GetComponent<RectTransform>();
         
         float centerLeft = imageRectTransform.anchoredPosition.x - (imageRectTransform.rect.width / 3f);
         float centerRight = imageRectTransform.anchoredPosition.x + (imageRectTransform.rect.width / 3f);
 
         // Both Y limits are inset by the onomatopoeia's own height, so it stays inside the image
         // vertically.
-        float minY = imageRectTransform.anchoredPosition.y - (imageRectTransform.rect.height / 2f) + speechBubbleRectTransform.rect.height;
-        float maxY = imageRectTransform.anchoredPosition.y + (imageRectTransform.rect.height / 2f) - speechBubbleRectTransform.rect.height;
+        float minY = imageRectTransform.anchoredPosition.y - (imageRectTransform.rect.height / 2f) + onomatopoeiaRectTransform.rect.height;
+        float maxY = imageRectTransform.anchoredPosition.y + (imageRectTransform.rect.height / 2f) - onomatopoeiaRectTransform.rect.height;
 
         Vector2 newPosition;
         Rect forbiddenArea = GetForbiddenAreaRect(noBubbleArea[currentStageIndex]);
@@ -606,7 +606,7 @@ public class Game : MonoBehaviour
             newPosition = new Vector2(randomX, randomY);
         } while (forbiddenArea.Contains(newPosition)); // newPosition が forbiddenArea に含まれていないかチェック
 
-        speechBubbleRectTransform.anchoredPosition = newPosition;
+        onomatopoeiaRectTransform.anchoredPosition = newPosition;
         onomatopoeiaImageComponent.gameObject.SetActive(true);
 
         if (OnomatopoeiaCoroutine != null)
