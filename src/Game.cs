@@ -372,7 +372,6 @@ public class Game : MonoBehaviour
         currentStageIndex = maxStageIndex;
         Stage newStage = new Stage(currentStageIndex, stageSprites[currentStageIndex], clickSprites[currentStageIndex]);
         stages.Add(newStage);
-        Stage stage = stages[currentStageIndex];
 
         // ステージのスプライトと音声クリップを設定
         setSprites(true);
@@ -620,10 +619,6 @@ public class Game : MonoBehaviour
     private IEnumerator OnomatopoeiaAnimation()
     {
         CanvasGroup canvasGroup = onomatopoeiaImageComponent.GetComponent<CanvasGroup>();
-        RectTransform rectTransform = onomatopoeiaImageComponent.GetComponent<RectTransform>();
-
-        Vector2 startPosition = rectTransform.anchoredPosition;
-        Vector2 endPosition = startPosition + new Vector2(0, 100);
 
         float duration = 1.8f;
         float elapsed = 0f;
